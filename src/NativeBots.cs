@@ -23,7 +23,7 @@ using LabFusion.Senders;
 using LabFusion.Utilities;
 using LabFusion.Voice;
 using MelonLoader;
-using ValneLioBonelabMod.Bots;
+using ThirdEyeBonelabMod.Bots;
 using UnityEngine;
 
 namespace DoppelExtras {
@@ -503,6 +503,64 @@ namespace DoppelExtras {
           if (stream.Sent >= outTotal) _voices.RemoveAt(i);
         } catch (Exception e) { _voices.RemoveAt(i); MelonLogger.Warning($"[DoppelFusion] voice send: {e.Message}"); }
       }
+    }
+    const float PoseRate = 1f / 20f, GripRefresh = 3f, AvatarGap = 0.5f, RigGrace = 2f;
+    // Called every late update: Doppel's packets are rerouted, then on the host each bot player is
+    // kept in step with its bot (avatar, ragdoll, pose, grips) and its voice is sent.
+    internal static void Update() {
+      if (!_ready) return;
+      WrapSend();
+      if (!NetworkInfo.IsHost) return;
+      float now = Time.realtimeSinceStartup;
+      bool poseDue = now >= _nextPose;
+      if (poseDue) _nextPose = now + PoseRate;
+      // Iterates over a copy, because Remove changes Entries.
+      foreach (Entry entry in Entries.Values.ToArray()) {
+        if (!IsRegistered(entry)) { Remove(entry.ID); continue; }
+        RigManager rig = entry.Bot.rig;
+        if (rig == null || rig.avatar == null) {
+          // A bot between avatars keeps its player for a short grace; after that it is dropped.
+          if (entry.BadRigSince <= 0) entry.BadRigSince = now;
+          else if (now - entry.BadRigSince > RigGrace) {
+            if (now >= _nextWarning) {
+              _nextWarning = now + 10f;
+              MelonLogger.Warning($"[DoppelFusion] player {entry.ID.SmallID} lost its rig and was removed.");
+            }
+            Remove(entry.ID);
+          }
+          continue;
+        }
+        entry.BadRigSince = 0;
+        Il2CppSLZ.VRMK.Avatar avatar = rig.avatar;
+        bool changed = avatar.GetInstanceID() != entry.AvatarInstance || (avatar.transform.localScale - entry.Scale).sqrMagnitude > 1e-6f;
+        if (changed && now >= entry.NextAvatar) {
+          entry.NextAvatar = now + AvatarGap;
+          ReadAvatar(entry);
+          entry.Player.AvatarSetter.SwapAvatar(entry.Stats, entry.Avatar);
+          Send(entry.ID, NativeMessageTag.PlayerRepAvatar,
+              new PlayerRepAvatarData { Stats = entry.Stats, Barcode = entry.Avatar }, NetworkChannel.Reliable);
+        }
+        bool down = BotDown != null && (bool)BotDown.GetValue(entry.Bot);
+        if (down != entry.Ragdoll) {
+          entry.Ragdoll = down;
+          Send(entry.ID, NativeMessageTag.PhysicsRigState,
+            PhysicsRigStateData.Create(PhysicsRigStateType.RAGDOLL, down, false), NetworkChannel.Reliable);
+        }
+        if (poseDue) {
+          var pose = new RigPose();
+          pose.ReadSkeleton(new RigSkeleton(rig));
+          pose.Health = BotHealth != null ? Convert.ToSingle(BotHealth.GetValue(entry.Bot)) : 1f;
+          pose.MaxHealth = BotMaxHealth != null ? Convert.ToSingle(BotMaxHealth.GetValue(entry.Bot)) : 1f;
+          SmoothVelocity(entry, pose, now);
+          Send(entry.ID, NativeMessageTag.PlayerPoseUpdate, PlayerPoseUpdateData.Create(pose), NetworkChannel.Unreliable);
+        }
+        // A refresh resends both hands' state, so a player who missed a grab still sees it.
+        bool refresh = now >= entry.NextGrips;
+        if (refresh) entry.NextGrips = now + GripRefresh;
+        SyncGrip(entry, rig.physicsRig.leftHand, ref entry.LeftGrip, refresh);
+        SyncGrip(entry, rig.physicsRig.rightHand, ref entry.RightGrip, refresh);
+      }
+      PumpVoice(now);
     }
     internal static void Clear() {
       _voices.Clear();
