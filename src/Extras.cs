@@ -1239,7 +1239,7 @@ namespace DoppelExtras
                     int size = BitConverter.ToInt32(b, pos + 4);
                     if (id == "fmt ")
                     {
-                        int fmt = BitConverter.ToInt16(b, pos + 8);
+                        int fmt = BitConverter.ToUInt16(b, pos + 8);
                         channels = BitConverter.ToInt16(b, pos + 10);
                         rate = BitConverter.ToInt32(b, pos + 12);
                         bits = BitConverter.ToInt16(b, pos + 22);
@@ -2760,7 +2760,7 @@ namespace DoppelExtras
             spawn.CreateFunction("Spawn 5 At Random Spawns", Color.white, () => QueueSpawn(5));
             spawn.CreateFunction("Spawn 1 At EVERY Spawn", Color.white, QueueAtEverySpawn);
             spawn.CreateFunction("Rescan Spawn Points", Color.white, () => ScanSpawnPoints());
-            spawn.CreateFunction("Remove All Bots", Color.red, () => BotManager.RemoveAllBots());
+            spawn.CreateFunction("Remove All Bots", Color.red, () => DespawnAll());
 
             var climb = root.CreatePage("Climbing", Color.white);
             climb.CreateBool("Bots Climb On Things", Color.white, ClimbOn.Value, (v) => { ClimbOn.Value = v; MelonPreferences.Save(); });

@@ -67,16 +67,19 @@ namespace BoneLib.BoneMenu
             return element;
         }
 
-        // PATH is page titles and an element name joined by '/'.
+        // PATH is page titles and an element name joined by '/'; a name may hold a '/' itself.
         public Element Find(string path)
         {
-            Element at = this;
-            foreach (var part in path.Split('/'))
+            foreach (var e in Elements)
             {
-                at = (at as Page)?.Elements.FirstOrDefault(e => e.Name == part);
-                if (at == null) return null;
+                if (path == e.Name) return e;
+                if (e is Page p && path.StartsWith(e.Name + "/"))
+                {
+                    var found = p.Find(path.Substring(e.Name.Length + 1));
+                    if (found != null) return found;
+                }
             }
-            return at;
+            return null;
         }
     }
 
