@@ -87,6 +87,14 @@ namespace Tests
             return bot;
         }
 
+        // Waits for the mod's next 4 Hz think, so what follows starts at a known phase of it.
+        public static void AlignThink()
+        {
+            var field = typeof(Extras).GetField("_nextThink", BindingFlags.Static | BindingFlags.NonPublic);
+            object before = field.GetValue(null);
+            Until(() => !field.GetValue(null).Equals(before), 0.3f);
+        }
+
         public static string Capture(Action a)
         {
             var old = Console.Out;
