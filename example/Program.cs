@@ -75,7 +75,8 @@ namespace Example
                 case "net":
                     foreach (var r in Lobby.Remotes.Where(r => a.Count == 1 || r.Name == a[1]))
                     {
-                        Console.WriteLine(r.Name + ":" + (r.Inbox.Count == 0 ? " nothing" : ""));
+                        Console.WriteLine(r.Name + ":" + (r.Inbox.Count == 0 ? " nothing" : "") + (r.VoiceSamples > 0 ? " (" + r.VoiceSamples + " voice samples)" : ""));
+                        r.VoiceSamples = 0;
                         foreach (var kv in r.Inbox.OrderBy(kv => kv.Key)) Console.WriteLine("  " + kv.Key + " x" + kv.Value.Key + ", last " + kv.Value.Value);
                         r.Inbox.Clear();
                     }

@@ -1039,6 +1039,7 @@ namespace LabFusion.Network
         public string Name;
         public PlayerID ID;
         public RigManager Rig;
+        public int VoiceSamples;
         public readonly Dictionary<string, KeyValuePair<int, string>> Inbox = new Dictionary<string, KeyValuePair<int, string>>();
 
         internal void Receive(string tag, string summary)
@@ -1202,6 +1203,7 @@ namespace LabFusion.Network
                 var data = make();
                 data.Serialize(reader);
                 summary += ": " + data;
+                if (data is PlayerVoiceChatData voice) remote.VoiceSamples += voice.Bytes.Length / 2;
             }
             remote.Receive(NativeMessageTag.Name(prefix.Tag), summary);
         }

@@ -112,9 +112,12 @@ namespace Tests
             Game.Wait(5f);
             Assert.False((bool)running.GetValue(horror));
 
+            // a rush comes at most every 30 s of game time
+            T.Menu("Horror Presets/Preset (0 Docile, 1 Neutral, 2 Rabid)", 1);
             T.Menu("Horror Presets/Jumpscare Rush (every 30 s)", true);
-            horror.rig.transform.position = new Vector3(0f, 0f, -26f);
-            Assert.True(T.Until(() => horror.mode == Bot.Mode.Fight, 2.5f));
+            if (Time.time < 31f) Game.Wait(31f - Time.time);
+            // held 4 m off, inside the scare line and outside swinging reach
+            Assert.True(T.Until(() => { horror.rig.transform.position = new Vector3(0f, 0f, -26f); return horror.mode == Bot.Mode.Fight; }, 6f));
         }
 
         [Fact]
