@@ -20,7 +20,7 @@ namespace Tests
     [CollectionDefinition("game")]
     public class GameCollection : ICollectionFixture<GameFixture> { }
 
-    public class GameFixture
+    public class GameFixture : IDisposable
     {
         public static string Folder;
         public static readonly List<string> StartLog = new List<string>();
@@ -42,6 +42,12 @@ namespace Tests
             Game.Load(typeof(Extras).Assembly);
             StartLog.AddRange(MelonLoader.MelonLogger.Lines);
             foreach (var f in Entries()) Defaults[f] = Value(f);
+        }
+
+        public void Dispose()
+        {
+            Directory.SetCurrentDirectory(Path.GetTempPath());
+            Directory.Delete(Folder, true);
         }
 
         internal static IEnumerable<FieldInfo> Entries()
