@@ -512,7 +512,6 @@ namespace LabFusion.Entities
         public bool IsRegistered { get; internal set; } = true;
         public bool IsOwner { get { return _owner != null && ReferenceEquals(_owner, PlayerIDManager.LocalID); } }
         public bool IsOwnerLocked { get; private set; }
-        public PlayerID Owner { get { return _owner; } }
 
         public void UnlockOwner() { IsOwnerLocked = false; }
         public void LockOwner() { IsOwnerLocked = true; }
@@ -664,7 +663,6 @@ namespace LabFusion.Entities
         public bool Visible { get; set; } = true;
         public RigManager Rig { get; private set; }
         public Vector3 Scale { get { return _layoutTransform != null ? _layoutTransform.localScale : Vector3.zero; } }
-        public Vector3 Position { get { return _layoutTransform != null ? _layoutTransform.position : Vector3.zero; } }
 
         public void RegisterElement(HeadUIElement element) { _elements.Add(element); }
 

@@ -72,11 +72,9 @@ namespace UnityEngine
     {
         public static float time { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static float deltaTime { get; private set; }
 
         public static void Advance(float dt)
         {
-            deltaTime = dt;
             time += dt;
             realtimeSinceStartup += dt;
         }
@@ -408,7 +406,6 @@ namespace UnityEngine
         public static float Round(float v) { return (float)Math.Round(v, MidpointRounding.ToEven); }
         public static float Abs(float v) { return Math.Abs(v); }
         public static float Pow(float a, float b) { return (float)Math.Pow(a, b); }
-        public static float Sqrt(float v) { return (float)Math.Sqrt(v); }
         public static float Atan2(float y, float x) { return (float)Math.Atan2(y, x); }
     }
 
@@ -437,7 +434,6 @@ namespace UnityEngine
 
         public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
         public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
-        public static Vector3 operator -(Vector3 a) { return new Vector3(-a.x, -a.y, -a.z); }
         public static Vector3 operator *(Vector3 a, float f) { return new Vector3(a.x * f, a.y * f, a.z * f); }
         public static Vector3 operator /(Vector3 a, float f) { return new Vector3(a.x / f, a.y / f, a.z / f); }
 

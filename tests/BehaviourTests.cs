@@ -36,7 +36,7 @@ namespace Tests
             Assert.Equal("spot", bot.LastVocal);
             Assert.Equal(0.4f + 5f, bot.Fit(Goal.Retreat), 3);
             Assert.Equal(0f, bot.Fit(Goal.Play), 3);
-            float away = new Vector2(bot.Nav.Goal.Value.x, bot.Nav.Goal.Value.z).magnitudeOf();
+            float away = new Vector3(bot.Nav.Goal.Value.x, 0f, bot.Nav.Goal.Value.z).magnitude;
             Assert.InRange(away, 6.9f, 16.1f);
 
             Game.MovePlayer(new Vector3(0f, 2.3f, -40f), 0f);
@@ -171,10 +171,5 @@ namespace Tests
             Assert.Contains("climb.max = 3.1", File.ReadAllText(Path.Combine("UserData", "Bot Player", "tuning.txt")));
             T.Menu("Doppel Tuning (all values)/climb/climb.max", 2.5f);
         }
-    }
-
-    internal static class VectorExtensions
-    {
-        public static float magnitudeOf(this Vector2 v) { return Mathf.Sqrt(v.x * v.x + v.y * v.y); }
     }
 }
