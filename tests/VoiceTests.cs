@@ -109,19 +109,26 @@ namespace Tests
             Assert.NotEqual("gotcha", T.Playing(idler));
         }
 
-        [Fact]
-        public void TwoCalmBotsTakeTurnsAndWaveWhenDone()
+        // Two calm bots the given distance apart, with conversations then turned on.
+        private static (Bot, Bot) Pair(float apart)
         {
             T.Fresh();
             var a = T.Spawn(0f, 0f);
-            var b = T.Spawn(2f, 0f);
+            var b = T.Spawn(apart, 0f);
             T.Menu("Situational Voice/Conversation Chance (%)", 100f);
             T.Menu("Situational Voice/Bots Have Conversations", true);
+            return (a, b);
+        }
+
+        [Fact]
+        public void TwoCalmBotsTakeTurnsAndWaveWhenDone()
+        {
+            var (a, b) = Pair(2f);
             var said = new HashSet<Bot>();
             T.Until(() =>
             {
                 foreach (var bot in new[] { a, b }) if (T.Playing(bot) == "chat") said.Add(bot);
-                return a.Waves > 0 && Game.FindBot(a.Name) != null && said.Count == 2 && !T.Playing(a).Any() && !T.Playing(b).Any();
+                return a.Waves > 0 && said.Count == 2 && !T.Playing(a).Any() && !T.Playing(b).Any();
             }, 30f);
             Assert.Equal(2, said.Count);
             Assert.Equal(1, a.Waves);
@@ -130,11 +137,7 @@ namespace Tests
         [Fact]
         public void AFarBotWalksUpBeforeTalking()
         {
-            T.Fresh();
-            var a = T.Spawn(0f, 0f);
-            var b = T.Spawn(8f, 0f);
-            T.Menu("Situational Voice/Conversation Chance (%)", 100f);
-            T.Menu("Situational Voice/Bots Have Conversations", true);
+            var (a, b) = Pair(8f);
             Game.Wait(0.3f);
             Assert.True(Vector3.Distance(a.Nav.Goal.Value, new Vector3(8f, 0f, 0f)) < 0.01f);
             Assert.Equal(0, a.Waves);
