@@ -212,7 +212,7 @@ namespace ThirdEyeBonelabMod.Bots
         private static Dictionary<IntPtr, Bot> bots = new Dictionary<IntPtr, Bot>();
         private static readonly List<KeyValuePair<float, Action>> toMake = new List<KeyValuePair<float, Action>>();
         private static bool spawning;
-        private static float _nextList, _nextPoses;
+        private static float _nextList, _nextPoses, _nextRead;
 
         public static IEnumerable<Bot> All { get { return bots.Values.ToList(); } }
 
@@ -261,6 +261,12 @@ namespace ThirdEyeBonelabMod.Bots
                 due.Value();
             }
             foreach (var b in All) b.Tick(dt);
+            // tuning.txt edited by hand or by another mod is read again within a second.
+            if (Time.time >= _nextRead)
+            {
+                _nextRead = Time.time + 1f;
+                Tuning.Read();
+            }
             if (!NetworkInfo.HasServer || NetBots.Send == null) return;
             var list = All.ToList();
             if (Time.time >= _nextList)
@@ -348,7 +354,7 @@ namespace ThirdEyeBonelabMod.Bots
             return values.TryGetValue(key, out float v) ? v : defaultValue;
         }
 
-        private static void Read()
+        internal static void Read()
         {
             if (!File.Exists(FilePath) || File.GetLastWriteTimeUtc(FilePath) == _readAt) return;
             _readAt = File.GetLastWriteTimeUtc(FilePath);

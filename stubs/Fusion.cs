@@ -1123,6 +1123,13 @@ namespace LabFusion.Network
             rig.gameObject.KeepOnLoad = true;
             var remote = new RemotePlayer { Name = name, ID = id, Rig = rig };
             Remotes.Add(remote);
+            // The server tells the newcomer of every player already in the lobby.
+            foreach (var other in PlayerIDManager.PlayerIDs.Where(p => !ReferenceEquals(p, id)).ToList())
+            {
+                var avatar = NetworkPlayer.Players.FirstOrDefault(p => ReferenceEquals(p.PlayerID, other))?.AvatarSetter;
+                var data = ConnectionResponseData.Create(other, avatar?.Barcode, avatar?.Stats ?? new SerializedAvatarStats(), false);
+                MessageSender.SendFromServer(small, NetworkChannel.Reliable, Message(NativeMessageTag.ConnectionResponse, data, null));
+            }
             NetworkPlayerManager.CreateNetworkPlayer(id);
             NetworkSceneManager.PlayerLoaded(id, FusionSceneManager.Barcode);
             return remote;

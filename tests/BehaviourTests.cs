@@ -152,9 +152,14 @@ namespace Tests
             string path = Path.Combine("UserData", "Bot Player", "tuning.txt");
             File.AppendAllText(path, "# mine\nmy.key = 7\n");
             T.Menu("Fixes/Vehicle Use (1 = default)", 2f);
+            string text = File.ReadAllText(path);
+            // Doppel reads the file again within a second, so a later table slider keeps both.
+            Game.Wait(1.5f);
+            T.Menu("Doppel Tuning (all values)/climb/climb.max", 3.1f);
+            Assert.Contains("climb.max = 3.1", File.ReadAllText(path));
+            T.Menu("Doppel Tuning (all values)/climb/climb.max", 2.5f);
             Assert.Equal(2.6f, Tuning.F("drive.want", 0f), 3);
             Assert.Equal(75f, Tuning.F("drive.every", 0f), 3);
-            string text = File.ReadAllText(path);
             Assert.Contains("# mine\nmy.key = 7\n", text);
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(text, "drive.want = "));
             T.Menu("Fixes/Reset Vehicles + Crouching");

@@ -177,6 +177,10 @@ namespace Tests
             var cid = Lobby.Join("Cid", new Vector3(5f, 0f, 5f));
             Assert.EndsWith("RAGDOLL on", cid.Inbox["PhysicsRigState"].Value);
             Assert.True(T.Until(() => cid.Inbox.ContainsKey("PlayerRepRelease"), 0.1f));
+            // The server told Cid of the host, Ann and the bot, the bot last.
+            Assert.Equal(3, cid.Inbox["ConnectionResponse"].Key);
+            Assert.Contains("Username=" + bot.Name + ",", cid.Inbox["ConnectionResponse"].Value);
+            Assert.EndsWith("DoppelFusion.Bot=1 avatar " + BotRig.AvatarOf(bot.rig), cid.Inbox["ConnectionResponse"].Value);
 
             Lobby.Leave(cid);
             var late = T.Spawn(5f, 0f);
