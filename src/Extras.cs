@@ -1468,8 +1468,8 @@ namespace DoppelExtras
             foreach (var other in bots)
             {
                 if (other == who || !_state.TryGetValue(other, out var os) || !os.WasAlive) continue;
-                Vector3 far = os.LastPos;
-                if ((far - pos).magnitude > 12f || !CanSee(far, pos)) continue;
+                Vector3 seenFrom = os.LastPos;
+                if ((seenFrom - pos).magnitude > 12f || !CanSee(seenFrom, pos)) continue;
                 if (!Roll()) continue;
                 // who is null when the player fell. That always counts as friendly, so bots laugh
                 // rather than gasp.
@@ -1538,16 +1538,16 @@ namespace DoppelExtras
             foreach (var other in bots)
             {
                 if (other == dead || other == killer || !_state.TryGetValue(other, out var os) || !os.WasAlive) continue;
-                Vector3 far = os.LastPos;
-                float d = (far - pos).magnitude;
-                if (d > 14f || !CanSee(far, pos)) continue;
+                Vector3 seenFrom = os.LastPos;
+                float d = (seenFrom - pos).magnitude;
+                if (d > 14f || !CanSee(seenFrom, pos)) continue;
                 var ob = other;
                 bool allyOfKiller = killer != null && IsEnemy(other) == IsEnemy(killer);
-                // killerSide is true for bots on the dead bot's own side, who panic. The order of
+                // deadSide is true for bots on the dead bot's own side, who panic. The order of
                 // the branches gives each bot at most one reaction.
-                bool killerSide = IsEnemy(other) == deadEnemy;
+                bool deadSide = IsEnemy(other) == deadEnemy;
                 if (allyOfKiller && Fighting(other) && Roll() && _rng.Next(100) < 50) Later(Rand(0.8f, 1.8f), () => Say(ob, os, "assist", false));
-                else if (killerSide && Roll() && _rng.Next(100) < 50) Later(Rand(0.5f, 1.4f), () => Say(ob, os, "panic", false));
+                else if (deadSide && Roll() && _rng.Next(100) < 50) Later(Rand(0.5f, 1.4f), () => Say(ob, os, "panic", false));
                 else if (Roll()) Later(Rand(0.6f, 1.6f), () => Say(ob, os, "witness", false));
             }
         }
@@ -1564,7 +1564,7 @@ namespace DoppelExtras
         // Who is in the room, how loud they are right now, and where.
         private static List<Listener> Listeners()
         {
-            var L = new List<Listener>();
+            var listeners = new List<Listener>();
             try
             {
                 if (Player.Head != null)
@@ -1573,11 +1573,11 @@ namespace DoppelExtras
                     // Outside a Fusion lobby there is no voice amplitude, so the local player
                     // never counts as speaking and only the wave greeting applies.
                     try { if (NetworkInfo.HasServer) amp = VoiceInfo.VoiceAmplitude; } catch (Exception) { }
-                    L.Add(new Listener { Key = -1, Pos = Player.Head.position, Amp = amp });
+                    listeners.Add(new Listener { Key = -1, Pos = Player.Head.position, Amp = amp });
                 }
             }
             catch (Exception) { }
-            if (!NetworkInfo.HasServer) return L;
+            if (!NetworkInfo.HasServer) return listeners;
             try
             {
                 var vm = VoiceInfo.VoiceManager;
@@ -1593,13 +1593,13 @@ namespace DoppelExtras
                         try { var sp = vm != null ? vm.GetSpeaker(p.PlayerID) : null; if (sp != null) amp = sp.Amplitude; } catch (Exception) { }
                         // Keys are SmallIDs, with -1 reserved for the local player, so one
                         // _talkers dictionary holds everyone.
-                        L.Add(new Listener { Key = p.PlayerID.SmallID, Pos = p.RigRefs.Head.position, Amp = amp });
+                        listeners.Add(new Listener { Key = p.PlayerID.SmallID, Pos = p.RigRefs.Head.position, Amp = amp });
                     }
                     catch (Exception) { }
                 }
             }
             catch (Exception e) { LogOnce("listeners", e); }
-            return L;
+            return listeners;
         }
 
         private static readonly Dictionary<int, Talker> _talkers = new Dictionary<int, Talker>();
@@ -1608,13 +1608,13 @@ namespace DoppelExtras
         private static void TickPlayerTalk(List<Bot> bots, float now)
         {
             if (!PlayerTalk.Value || !VoiceOn.Value) return;
-            var L = Listeners();
-            if (L.Count == 0) return;
+            var listeners = Listeners();
+            if (listeners.Count == 0) return;
             // The reply range is never under 6 m, however small ConvoRange is set.
             float range = Mathf.Max(ConvoRange.Value, 6f);
 
             var done = new List<Listener>();
-            foreach (var l in L)
+            foreach (var l in listeners)
             {
                 if (!_talkers.TryGetValue(l.Key, out var t)) { t = new Talker(); _talkers[l.Key] = t; }
                 // A finished line is at least 0.8 s of speech followed by 0.7 s of silence. Short
@@ -1653,7 +1653,7 @@ namespace DoppelExtras
                 // A wave back toward whoever is directly in front, once in a while.
                 if (now >= s.NextGreet && now >= s.NextPlayerTalk)
                 {
-                    foreach (var l in L)
+                    foreach (var l in listeners)
                     {
                         if ((l.Pos - here).magnitude > 3.5f) continue;
                         s.NextGreet = now + Rand(40f, 90f);
@@ -1812,7 +1812,7 @@ namespace DoppelExtras
                 if (HorrorEnemies.Value && !isEnemy) return;
                 if (Player.Head == null) return;
 
-                bool crazy = HorrorPreset.Value == 0;   // preset 0, docile: walks, hesitates, mostly feints
+                bool docile = HorrorPreset.Value == 0;  // preset 0: walks, hesitates, mostly feints
                 bool rabid = HorrorPreset.Value >= 2;   // back-to-back swings, almost every one real
                 Vector3 p = Player.Head.position;
                 float dist = Vector3.Distance(bot.Head.position, p);
@@ -1836,18 +1836,18 @@ namespace DoppelExtras
                 }
                 // The docile preset keeps its running flag off every tick, so it walks. The field
                 // is set only if it really is a bool.
-                if (crazy) { if (_fRunning == null) _fRunning = AccessTools.Field(typeof(Bot), "running"); if (_fRunning != null && _fRunning.FieldType == typeof(bool)) _fRunning.SetValue(bot, false); }
+                if (docile) { if (_fRunning == null) _fRunning = AccessTools.Field(typeof(Bot), "running"); if (_fRunning != null && _fRunning.FieldType == typeof(bool)) _fRunning.SetValue(bot, false); }
                 if (now < s.HNext) return;              // time between decisions
 
                 // Rabid decides every 0.25 to 0.6 s. The others take 0.65 to 1.8 s, and docile
                 // stretches that by 1.6.
-                s.HNext = rabid ? now + Rand(0.25f, 0.6f) : now + Rand(0.65f, 1.8f) * (crazy ? 1.6f : 1f);
-                float range = crazy ? 9f : rabid ? 3f : 7f;         // beyond this it may close the gap
-                float sprint = crazy ? 0f : rabid ? 1f : 0.22f;     // chance to close the distance instead of stalking
-                float swing = crazy ? 9f : rabid ? 1.5f : 4f;       // seconds between real swings
-                float attack = crazy ? 0.15f : rabid ? 0.7f : 0.25f;
-                float miss = crazy ? 0.7f : rabid ? 0f : 0.25f;     // chance a wind-up ends without a blow
-                float windup = crazy ? 1.4f : rabid ? 0.35f : 0.8f;
+                s.HNext = rabid ? now + Rand(0.25f, 0.6f) : now + Rand(0.65f, 1.8f) * (docile ? 1.6f : 1f);
+                float range = docile ? 9f : rabid ? 3f : 7f;         // beyond this it may close the gap
+                float sprint = docile ? 0f : rabid ? 1f : 0.22f;     // chance to close the distance instead of stalking
+                float swing = docile ? 9f : rabid ? 1.5f : 4f;       // seconds between real swings
+                float attack = docile ? 0.15f : rabid ? 0.7f : 0.25f;
+                float miss = docile ? 0.7f : rabid ? 0f : 0.25f;     // chance a wind-up ends without a blow
+                float windup = docile ? 1.4f : rabid ? 0.35f : 0.8f;
 
                 // The preset just swaps Doppel's own Brain / Punch / Normal behaviours, so
                 // the bot's real animations do the lunging rather than scripted jerks.
@@ -1873,7 +1873,7 @@ namespace DoppelExtras
                     // Closing the gap is Fight mode's own end-stage, not a scripted sprint.
                     bot.SetMode(Bot.Mode.Fight);
                 }
-                else if (!rabid && dist < 4f && _rng.NextDouble() < (crazy ? 0.5 : 0.3))
+                else if (!rabid && dist < 4f && _rng.NextDouble() < (docile ? 0.5 : 0.3))
                 {
                     // the calmer presets feint now and then
                     bot.SetMode(Bot.Mode.Normal);
