@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -1077,7 +1078,7 @@ namespace DoppelExtras
             if (_state.TryGetValue(b, out var s))
             {
                 try { if (s.HeadUI != null) s.HeadUI.Despawn(); } catch (Exception) { }
-                try { if (s.Audio != null) UnityEngine.Object.Destroy(s.Audio.gameObject); } catch (Exception) { }
+                try { if (s.Audio != null) Object.Destroy(s.Audio.gameObject); } catch (Exception) { }
                 if (s.Name != null) _usedNames.Remove(s.Name);
                 RemoveFake(s);
             }
@@ -1090,7 +1091,7 @@ namespace DoppelExtras
             {
                 RemoveFake(s);
                 try { if (s.HeadUI != null) s.HeadUI.Despawn(); } catch (Exception) { }
-                try { if (s.Audio != null) UnityEngine.Object.Destroy(s.Audio.gameObject); } catch (Exception) { }
+                try { if (s.Audio != null) Object.Destroy(s.Audio.gameObject); } catch (Exception) { }
             }
             // This runs before _state.Clear in OnSceneWasLoaded, so no name is left reserved by a
             // dropped bot.
@@ -1245,7 +1246,7 @@ namespace DoppelExtras
                         bits = BitConverter.ToInt16(b, pos + 22);
                         // Only PCM (1) and WAVE_FORMAT_EXTENSIBLE (0xFFFE) are read. The bits
                         // check below then limits both to 16-bit.
-                        if (fmt != 1 && fmt != (int)0xFFFE) return null;
+                        if (fmt != 1 && fmt != 0xFFFE) return null;
                     }
                     else if (id == "data")
                     {
@@ -2416,7 +2417,7 @@ namespace DoppelExtras
             var map = new List<KeyValuePair<IntPtr, Bot>>();
             try
             {
-                var got = _fBots != null ? _fBots.GetValue(null) as System.Collections.Generic.Dictionary<IntPtr, Bot> : null;
+                var got = _fBots != null ? _fBots.GetValue(null) as Dictionary<IntPtr, Bot> : null;
                 if (got != null)
                     foreach (var kv in got) if (kv.Value != null) map.Add(kv);
             }
@@ -2487,7 +2488,7 @@ namespace DoppelExtras
             var map = SnapshotBots();
             if (map.Count == 0) { MelonLogger.Msg("[DoppelExtras] Despawn: all bots removed."); return; }
             MelonLogger.Warning("[DoppelExtras] Despawn: " + map.Count + " bot(s) survived the normal removal, forcing it.");
-            var dict = _fBots != null ? _fBots.GetValue(null) as System.Collections.Generic.Dictionary<IntPtr, Bot> : null;
+            var dict = _fBots != null ? _fBots.GetValue(null) as Dictionary<IntPtr, Bot> : null;
 
             int removed = 0;
             foreach (var kv in map)
@@ -2560,11 +2561,11 @@ namespace DoppelExtras
                 string k = t.Substring(0, eq).Trim();
                 // Invariant culture keeps the decimal point a dot whatever the system locale, so
                 // the file parses the same everywhere.
-                if (vals.TryGetValue(k, out float v)) { lines[i] = k + " = " + v.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture); done.Add(k); }
+                if (vals.TryGetValue(k, out float v)) { lines[i] = k + " = " + v.ToString("0.####", CultureInfo.InvariantCulture); done.Add(k); }
             }
-            foreach (var kv in vals) if (!done.Contains(kv.Key)) lines.Add(kv.Key + " = " + kv.Value.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture));
+            foreach (var kv in vals) if (!done.Contains(kv.Key)) lines.Add(kv.Key + " = " + kv.Value.ToString("0.####", CultureInfo.InvariantCulture));
             File.WriteAllText(path, string.Join("\n", lines) + "\n");
-            if (log) MelonLogger.Msg("[DoppelExtras] Wrote tuning: vehicle use x" + veh.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + ", crouch use x" + cro.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " -> " + path);
+            if (log) MelonLogger.Msg("[DoppelExtras] Wrote tuning: vehicle use x" + veh.ToString("0.0", CultureInfo.InvariantCulture) + ", crouch use x" + cro.ToString("0.0", CultureInfo.InvariantCulture) + " -> " + path);
         }
 
         private static void Notify(string m) { try { Spawnables.Notify(m); } catch (Exception) { } }
@@ -2577,8 +2578,8 @@ namespace DoppelExtras
             // consistent table. Each step is skipped if its member was not bound.
             try
             {
-                var values = _fTuningValues?.GetValue(null) as System.Collections.Generic.Dictionary<string, float>;
-                var known = _fTuningKnown?.GetValue(null) as System.Collections.Generic.SortedDictionary<string, float>;
+                var values = _fTuningValues?.GetValue(null) as Dictionary<string, float>;
+                var known = _fTuningKnown?.GetValue(null) as SortedDictionary<string, float>;
                 if (values != null) values[key] = v;
                 if (known != null) known[key] = v;
                 _fTuningUnwritten?.SetValue(null, true);

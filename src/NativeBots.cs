@@ -239,7 +239,7 @@ namespace DoppelExtras {
 
       if (current == null) {
         // A release is sent when a grip was held or a refresh was asked for.
-        if (previous != null | refresh) {
+        if (previous != null || refresh) {
           Send(entry.ID, NativeMessageTag.PlayerRepRelease,
               new PlayerRepReleaseData { Handedness = hand.handedness }, NetworkChannel.Reliable);
           previous = null;
@@ -470,7 +470,7 @@ namespace DoppelExtras {
           int srcFrames = stream.Samples.Length / stream.Channels;
           // Total output samples for the whole clip. For example, 24000 frames at 24000 Hz with
           // pitch 1 and a 48000 Hz output gives 48000 samples; pitch 2 halves that to 24000.
-          int outTotal = (int)( (double)srcFrames * outRate / (stream.Frequency * (double)stream.Pitch) );
+          int outTotal = (int)((double)srcFrames * outRate / (stream.Frequency * (double)stream.Pitch));
           // Capped by elapsed real time, so each call sends only the part that is due now. Start
           // was moved back by the offset, so a clip joined midway counts from its true start.
           int target = Mathf.Min(outTotal, (int)((now - stream.Start) * outRate));
