@@ -1475,10 +1475,9 @@ namespace DoppelExtras
                 // who is null when the player fell. That always counts as friendly, so bots laugh
                 // rather than gasp.
                 bool friendly = who == null || IsEnemy(other) == IsEnemy(who);
-                var bb = other;
                 // The delays are staggered so several observers do not react in the same instant.
                 // os is captured per bot and the callback speaks with that state.
-                Later(Rand(0.4f, 1.2f), () => Say(bb, os, friendly ? "laugh" : "witness", false));
+                Later(Rand(0.4f, 1.2f), () => Say(other, os, friendly ? "laugh" : "witness", false));
             }
         }
 
@@ -1530,10 +1529,9 @@ namespace DoppelExtras
             }
             if (killer != null && _state.TryGetValue(killer, out var ks))
             {
-                var kb = killer;
-                if (Roll()) Later(Rand(0.3f, 0.9f), () => Say(kb, ks, "kill", false));
+                if (Roll()) Later(Rand(0.3f, 0.9f), () => Say(killer, ks, "kill", false));
                 // the killer's taunt is its own roll, later and separate
-                if (Roll() && _rng.Next(100) < 40) Later(Rand(2f, 4f), () => Say(kb, ks, "taunt", false));
+                if (Roll() && _rng.Next(100) < 40) Later(Rand(2f, 4f), () => Say(killer, ks, "taunt", false));
             }
 
             foreach (var other in bots)
@@ -1542,14 +1540,13 @@ namespace DoppelExtras
                 Vector3 seenFrom = os.LastPos;
                 float d = (seenFrom - pos).magnitude;
                 if (d > 14f || !CanSee(seenFrom, pos)) continue;
-                var ob = other;
                 bool allyOfKiller = killer != null && IsEnemy(other) == IsEnemy(killer);
                 // deadSide is true for bots on the dead bot's own side, who panic. The order of
                 // the branches gives each bot at most one reaction.
                 bool deadSide = IsEnemy(other) == deadEnemy;
-                if (allyOfKiller && Fighting(other) && Roll() && _rng.Next(100) < 50) Later(Rand(0.8f, 1.8f), () => Say(ob, os, "assist", false));
-                else if (deadSide && Roll() && _rng.Next(100) < 50) Later(Rand(0.5f, 1.4f), () => Say(ob, os, "panic", false));
-                else if (Roll()) Later(Rand(0.6f, 1.6f), () => Say(ob, os, "witness", false));
+                if (allyOfKiller && Fighting(other) && Roll() && _rng.Next(100) < 50) Later(Rand(0.8f, 1.8f), () => Say(other, os, "assist", false));
+                else if (deadSide && Roll() && _rng.Next(100) < 50) Later(Rand(0.5f, 1.4f), () => Say(other, os, "panic", false));
+                else if (Roll()) Later(Rand(0.6f, 1.6f), () => Say(other, os, "witness", false));
             }
         }
 
@@ -1643,11 +1640,10 @@ namespace DoppelExtras
                         // One reply per bot per pass. The cooldown is set before the delayed line,
                         // so the same speaker is not answered twice.
                         s.NextPlayerTalk = now + Rand(10f, 25f);
-                        var bb = bot; var bs = s;
                         // Conditions are checked again when the callback fires, because the bot
                         // may have died, started fleeing or entered a conversation during the
                         // delay.
-                        Later(Rand(0.6f, 1.6f), () => { try { if (bb.Alive && Calm(bb, bs) && VoiceOn.Value) Say(bb, bs, "convo", true); } catch (Exception e) { LogOnce("talkback", e); } });
+                        Later(Rand(0.6f, 1.6f), () => { try { if (bot.Alive && Calm(bot, s) && VoiceOn.Value) Say(bot, s, "convo", true); } catch (Exception e) { LogOnce("talkback", e); } });
                         break;
                     }
                 }
@@ -1658,9 +1654,8 @@ namespace DoppelExtras
                     {
                         if ((l.Pos - here).magnitude > 3.5f) continue;
                         s.NextGreet = now + Rand(40f, 90f);
-                        var bb = bot; var bs = s;
-                        Wave(bb, 1);
-                        Later(1f, () => { try { if (bb.Alive && Calm(bb, bs) && VoiceOn.Value) Say(bb, bs, "convo", true); } catch (Exception e) { LogOnce("greetplayer", e); } });
+                        Wave(bot, 1);
+                        Later(1f, () => { try { if (bot.Alive && Calm(bot, s) && VoiceOn.Value) Say(bot, s, "convo", true); } catch (Exception e) { LogOnce("greetplayer", e); } });
                         break;
                     }
                 }
