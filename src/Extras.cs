@@ -753,7 +753,7 @@ namespace DoppelExtras
         }
 
         // NaN <= 0.3 is false, so "less than" checks let a bogus height through and push
-        // the size scale to x(NaN), so Sane checks every reading in range.
+        // the size scale to x(NaN). Sane rejects NaN and infinity as well as out-of-range readings.
         private static bool Sane(float h) { return !float.IsNaN(h) && !float.IsInfinity(h) && h >= 0.3f && h <= 8f; }
 
         /// <summary>
